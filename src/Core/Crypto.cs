@@ -177,9 +177,9 @@ public static class Crypto
     public static string DecryptFile(byte[] folderKey, string pathId, Stream src, Stream dst, CancellationToken ct)
     {
         var fk = SubKey(folderKey, "file");
-        var head = new byte[12]; src.ReadExactly(head);
-        if (!head.AsSpan(0, 4).SequenceEqual(FileMagic)) throw new CryptographicException("Unbekanntes Dateiformat.");
-        var prefix = head[4..];
+        var head = new byte[16]; src.ReadExactly(head);
+        if (!head.AsSpan(0, 8).SequenceEqual(FileMagic)) throw new CryptographicException("Unbekanntes Dateiformat.");
+        var prefix = head[8..];
         using var hasher = IncrementalHash.CreateHash(HashAlgorithmName.SHA256);
         using var gcm = new AesGcm(fk, 16);
         // A full ciphertext block is Block bytes plus its 16-byte tag.

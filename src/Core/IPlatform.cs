@@ -16,58 +16,6 @@ public sealed record Notice(string Key, string Title, string Text, NoticeLevel L
     public Action? OnClosed { get; init; }
 }
 
-/// <summary>Alles Plattformspezifische – nichts hiervon haben Hub-Logik oder GUI je direkt.</summary>
-public interface IPlatform
-{
-    string Protect(string plain);
-    string Unprotect(string data);
-    string MachineHash();
-    string ComputerName { get; }
-
-    // --- Laufwerke & Verknüpfungen ---
-    IReadOnlyList<string> FreeDriveLetters(IEnumerable<string> own);
-    bool MapDrive(string letter, string path, string label, out string error);
-    void UnmapDrive(string letter, string path);
-    void CreateDesktopLink(string name, string target, string icon = "", string state = "");
-    void RemoveDesktopLink(string name);
-    bool DesktopLinkExists(string name);
-    void DeleteToRecycleBin(string path);
-
-    // --- Autostart ---
-    void SetAutostart(bool on);
-
-    /// <summary>Öffnet den Windows-Explorer auf dem Ordner.</summary>
-    void OpenFolder(string path);
-
-    void OpenUrlAppWindow(string url);
-
-    void ShowNotice(Notice n);
-
-    /// <summary>Entfernt eine Mitteilung, deren Anlass weggefallen ist.</summary>
-    void CloseNotice(string key);
-
-    /// <summary>Das Tray-Symbol einfärben.</summary>
-    void SetTrayState(NoticeLevel level, string tooltip);
-    string? PickSaveFile(string suggestedName, string filter);
-    string? PickOpenFile(string filter);
-    /// <summary>Prüft die digitale Signatur der Installer-EXE.</summary>
-    bool VerifySignature(string file, out string error);
-    /// <summary>Startet den Installer (unbeaufsichtigt, mit Argumenten) und beendet sich dann.</summary>
-    void RunInstaller(string file, string args);
-
-    // --- Design ---
-    void SetTheme(string theme);
-
-    void ExplorerStatusEnable(string root, string version);
-    void ExplorerStatusApply(IReadOnlyList<(string Line, bool Enabled, bool Bold)> items);
-    void ExplorerStatusDisable(string root, bool wait = false);
-    string ExplorerStatusState { get; }
-
-    // --- Backup-Erkenntnis ---
-
-    void PublishBackupInfo(IReadOnlyDictionary<string, string> values);
-}
-
 /// <summary>Plattformneutrale Standard-Implementierung, die Zustände nur im Speicher hält.</summary>
 public class BasicPlatform : IPlatform
 {
@@ -190,13 +138,13 @@ public class BasicPlatform : IPlatform
 
     /// <summary>
     /// Ignored until ExplorerStatusEnable has run; lines are keyed by text, so a duplicate line
-    /// keeps the last Bold value and Enabled is dropped.
+    /// keeps the last fresh value and recent is dropped.
     /// </summary>
-    public virtual void ExplorerStatusApply(IReadOnlyList<(string Line, bool Enabled, bool Bold)> items)
+    public virtual void ExplorerStatusApply(IReadOnlyList<(string path, bool recent, bool fresh)> items)
     {
         if (!ExplorerOn) return;
         foreach (var item in items)
-            ExplorerItems[item.Line] = item.Bold;
+            ExplorerItems[item.path] = item.fresh;
     }
 
     /// <summary>
