@@ -55,7 +55,8 @@ public sealed class App
         DataDir = dataDir;
         _syncRoot = syncRoot;
         P = p;
-        Directory.CreateDirectory(dataDir);
+        // The page's export and import pass their files through tmp.
+        Directory.CreateDirectory(Path.Combine(dataDir, "tmp"));
         _cfgFile = Path.Combine(dataDir, "config.json");
         _logFile = Path.Combine(dataDir, "verlauf.json");
         Cfg = Json.Read<AppConfig>(_cfgFile) ?? new AppConfig();
@@ -421,7 +422,8 @@ public sealed class App
             _syncs.Remove(id);
             _last.Remove(id);
             // Only the sync state goes; the local files stay where they are.
-            File.Delete(Path.Combine(DataDir, "state", id + ".json"));
+            var state = Path.Combine(DataDir, "state", id + ".json");
+            if (File.Exists(state)) File.Delete(state);
             Save();
         }
         finally { _cycle.Release(); }
@@ -457,7 +459,6 @@ public sealed class App
         if (item.Meta.D) { Directory.CreateDirectory(full); Wake(); return; }
         if (File.Exists(full)) throw new UserException($"„{item.Meta.P}“ ist schon wieder vorhanden.");
         var enc = Path.Combine(DataDir, "tmp", Guid.NewGuid().ToString("N") + ".enc");
-        Directory.CreateDirectory(Path.GetDirectoryName(enc)!);
         try
         {
             await _api.Download(f.Id, pathId, enc, true, ct);
@@ -710,7 +711,6 @@ public sealed class App
         var u = Update ?? await CheckUpdateAsync(false, ct);
         if (u == null) return;
         var file = Path.Combine(DataDir, "tmp", $"DALNOZO-Transfer-{SafeName(u.Version)}.exe");
-        Directory.CreateDirectory(Path.GetDirectoryName(file)!);
         try
         {
             UpdateStatus = $"Version {u.Version} wird geladen …";
