@@ -214,7 +214,7 @@ public sealed class App
         MapDrive(f);
         RecreateDesktopLink(f.Id);
         Save();
-        Log("folder", f.Name, "Beitritt angenommen – der Ordner wird abgeglichen");
+        Log("access", f.Name, "Beitritt angenommen – der Ordner wird abgeglichen");
         P.ShowNotice(new Notice("beitritt-" + f.Id, $"„{ShownName(f)}“ ist freigegeben",
             "Der Ordner wird jetzt abgeglichen.", NoticeLevel.Ok,
             [new NoticeButton("Ordner öffnen", () => OpenFolder(f.Id), true)], 15));
@@ -230,8 +230,8 @@ public sealed class App
                 "delete" => $"Gelöscht: {rel} (von {by})",
                 _ => $"Konflikt: {rel} – beide Fassungen bleiben erhalten ({by})",
             });
-        if (r.Uploaded > 0) Log("file", f.Name, $"{r.Uploaded} Änderung(en) gesendet");
-        if (r.DeletedRemote > 0) Log("file", f.Name, $"{r.DeletedRemote} Löschung(en) gesendet");
+        if (r.Uploaded > 0) Log("access", f.Name, $"{r.Uploaded} Änderung(en) gesendet");
+        if (r.DeletedRemote > 0) Log("access", f.Name, $"{r.DeletedRemote} Löschung(en) gesendet");
         // The same refusal comes back every minute; it is logged once, when it first appears.
         if (r.Error.Length > 0 && r.Error != before?.Error) Log("error", f.Name, r.Error);
         var open = new NoticeButton("Ordner öffnen", () => OpenFolder(f.Id), true);
@@ -363,7 +363,7 @@ public sealed class App
         var error = MapDrive(f);
         RecreateDesktopLink(f.Id);
         Save();
-        Log("folder", name, "Ordner angelegt");
+        Log("access", name, "Ordner angelegt");
         Wake();
         if (error.Length > 0) throw new UserException($"Der Ordner ist angelegt, das Laufwerk aber nicht: {error}");
         return f;
@@ -398,13 +398,13 @@ public sealed class App
             Save();
         }
         finally { _cycle.Release(); }
-        Log("folder", f.Name, $"Umbenannt in „{name}“");
+        Log("access", f.Name, $"Umbenannt in „{name}“");
     }
 
     public async Task<string> NewCodeAsync(string id, CancellationToken ct)
     {
         var r = await _api.Call("folder_code", new { f = Folder(id).Id }, ct);
-        Log("folder", Folder(id).Name, "Neuer Einladungscode – der alte gilt nicht mehr");
+        Log("access", Folder(id).Name, "Neuer Einladungscode – der alte gilt nicht mehr");
         Wake();
         return J.S(r, "code");
     }
@@ -427,7 +427,7 @@ public sealed class App
             Save();
         }
         finally { _cycle.Release(); }
-        Log("folder", f.Name, f.Role == "owner" ? "Ordner für alle gelöscht" : "Ordner verlassen");
+        Log("access", f.Name, f.Role == "owner" ? "Ordner für alle gelöscht" : "Ordner verlassen");
     }
 
     public async Task<List<object>> TrashAsync(string id, CancellationToken ct) =>
@@ -520,7 +520,7 @@ public sealed class App
             });
             Save();
         }
-        Log("folder", J.S(r, "name"), "Beitritt angefragt");
+        Log("access", J.S(r, "name"), "Beitritt angefragt");
         Wake();
         return J.S(r, "status");
     }

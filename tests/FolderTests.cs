@@ -19,6 +19,7 @@ public sealed class FolderTests(ServerFixture s)
 
         Assert.Equal("pending", (await b.Ok("join", new { code, name = "Laptop", localName = "Arbeit", drive = "" }))["status"]!.ToString());
         var request = (await a.Refresh())["requests"]!.AsArray().Single()!;
+        Assert.Contains(a.P.Notices, n => n.Title == "Beitrittsanfrage");
         Assert.Equal(Crypto.Fingerprint(b.App.Cfg.PublicKey), request["fingerprint"]!.ToString());
         await a.Ok("decide", new { folder = id, install = b.App.Cfg.InstallId, action = "accept", rights = "write" });
         await b.Refresh();
@@ -173,5 +174,55 @@ public sealed class FolderTests(ServerFixture s)
         using var a = await Pc.Registered(server.Url);
         server.Dispose();
         Assert.StartsWith("Keine Verbindung zum Server", (await a.Refresh())["problem"]!.ToString());
+    }
+
+    [Fact]
+    public async Task StorageWarnsAndAFullQuotaLeavesFilesWaiting()
+    {
+        using var server = new DalneRix.Stubs.TransferServer(0, null, 3000);
+        using var a = await Pc.Registered(server.Url);
+        var id = (await a.Ok("folder/create", new { name = "Klein", drive = "" }))["folder"]!.ToString();
+        File.WriteAllText(Path.Combine(a.FolderPath(id), "eins.txt"), new string('x', 2500));
+        await a.Refresh();
+        await a.Refresh();
+        Assert.Contains(a.P.Notices, n => n.Key == "speicher");
+
+        File.WriteAllText(Path.Combine(a.FolderPath(id), "zwei.txt"), new string('y', 1000));
+        var activity = (await a.Refresh())["folders"]!.AsArray().Single()!["activity"]!;
+        Assert.Equal(1, activity["waiting"]!.GetValue<int>());
+        Assert.Equal("Der Speicherplatz ist voll.", activity["error"]!.ToString());
+    }
+
+    [Fact]
+    public async Task SyncNowWakesTheLoop()
+    {
+        using var a = await Pc.Registered(s.Url);
+        var id = (await a.Ok("folder/create", new { name = "Sofort", drive = "" }))["folder"]!.ToString();
+        using var stop = new CancellationTokenSource();
+        var loop = a.App.RunLoopAsync(stop.Token);
+        await Task.Delay(500);
+        File.WriteAllText(Path.Combine(a.FolderPath(id), "jetzt.txt"), "jetzt");
+        await a.Ok("sync");
+        for (int i = 0; i < 50 && (await a.Ok("status"))["folders"]![0]!["activity"]!["uploaded"]!.GetValue<int>() == 0; i++)
+            await Task.Delay(100);
+        Assert.Equal(1, (await a.Ok("status"))["folders"]![0]!["activity"]!["uploaded"]!.GetValue<int>());
+        stop.Cancel();
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => loop);
+    }
+
+    [Fact]
+    public async Task SettingsAndLogReachThePlatformAndThePage()
+    {
+        using var a = await Pc.Registered(s.Url);
+        await a.Ok("folder/create", new { name = "Bilder", drive = "" });
+        await a.Ok("settings", new { autostart = false, warnPercent = 90, updateCheck = false, updateAuto = false,
+            notifyNewFiles = true, theme = "dark", autoBackupDays = 3, desktopStatus = false, explorerStatus = false });
+        Assert.Equal(("dark", false, "", 1), (a.P.Theme, a.P.ExplorerOn, a.P.LinkStates["Bilder"], a.App.Cfg.SettingsRev));
+        Assert.Equal(3, (await a.Ok("status"))["settings"]!["autoBackupDays"]!.GetValue<int>());
+
+        await a.Ok("export", new { password = "geheim1", password2 = "geheim1", mode = "download" });
+        var texts = (await a.Ok("log"))["items"]!.AsArray().Select(i => i!["text"]!.ToString()).ToList();
+        Assert.Contains("Ordner angelegt", texts);
+        Assert.Contains(texts, t => t.EndsWith("exportiert"));
     }
 }

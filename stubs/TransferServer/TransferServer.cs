@@ -1,5 +1,5 @@
 // Stand-in for the DALNOZO transfer server, which cannot be had on this machine. It exists to run and
-// test the program locally: it speaks the protocol of /work/shared/DESIGN.md ("Transfer server
+// test the program locally: it speaks the protocol of ../shared/DESIGN.md ("Transfer server
 // protocol"), keeps everything in memory (nothing is written to disk, all is lost when it stops) and
 // listens on 127.0.0.1 only. Billing is a stand-in too: orders stay unpaid and add no storage, and the
 // only vouchers that exist are those a test adds through AddVoucher. The mail with the shop's
