@@ -412,7 +412,9 @@ public sealed class App
     public async Task LeaveOrDeleteAsync(string id, CancellationToken ct)
     {
         var f = Folder(id);
-        await _api.Call("folder_remove", new { f = id }, ct);
+        // A folder its owner has already deleted is only dropped here.
+        try { await _api.Call("folder_remove", new { f = id }, ct); }
+        catch (ApiException e) when (e.Code == "gone") { }
         await _cycle.WaitAsync(ct);
         try
         {

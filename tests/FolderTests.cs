@@ -165,6 +165,13 @@ public sealed class FolderTests(ServerFixture s)
         Assert.Equal(1, f["activity"]!["waiting"]!.GetValue<int>());
         await a.Refresh();
         Assert.False(File.Exists(Path.Combine(a.FolderPath(id), "neu.txt")));
+
+        // The owner deletes the folder for all; the member can still drop it, its files stay.
+        await a.Ok("folder/remove", new { id });
+        var bPath = b.FolderPath(id);
+        await b.Ok("folder/remove", new { id });
+        Assert.Empty(b.App.Cfg.Folders);
+        Assert.True(File.Exists(Path.Combine(bPath, "vertrag.txt")));
     }
 
     [Fact]

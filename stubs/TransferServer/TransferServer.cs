@@ -247,7 +247,7 @@ public sealed class TransferServer : IDisposable
     private void AddLog(Folder f, string kind, string text) => f.Log.Add(new LogLine(++_logNo, DateTime.UtcNow, kind, text));
 
     private Folder GetFolder(string id) =>
-        _folders.TryGetValue(id, out var f) ? f : throw new Fail(404, "notfound", "Diesen Ordner gibt es nicht.");
+        _folders.TryGetValue(id, out var f) ? f : throw new Fail(404, "gone", "Diesen Ordner gibt es nicht mehr.");
 
     private Folder OwnFolder(Install me, string id)
     {
