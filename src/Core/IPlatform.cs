@@ -137,7 +137,7 @@ public class BasicPlatform : IPlatform
     public virtual void ExplorerStatusEnable(string root, string version) => ExplorerOn = true;
 
     /// <summary>
-    /// Ignored until ExplorerStatusEnable has run; lines are keyed by text, so a duplicate line
+    /// Ignored until ExplorerStatusEnable has run; items are keyed by path, so a duplicate path
     /// keeps the last fresh value and recent is dropped.
     /// </summary>
     public virtual void ExplorerStatusApply(IReadOnlyList<(string path, bool recent, bool fresh)> items)
