@@ -146,7 +146,8 @@ public sealed class App
             var apiF = J.A(st, "folders");
             foreach (var f in Cfg.Folders.ToList())
             {
-                if (apiF.FirstOrDefault(x => J.S(x, "id") == f.Id) is not JsonObject a) continue;
+                // A folder the server no longer lists was deleted by its owner or this PC was removed.
+                if (apiF.FirstOrDefault(x => J.S(x, "id") == f.Id) is not JsonObject a) { f.Status = "removed"; continue; }
                 if (f.Role != "owner" && J.S(a, "rights").Length > 0) f.Role = J.S(a, "rights");
                 if (J.S(a, "name").Length > 0) f.Name = J.S(a, "name");
                 TakeKey(f, a);
@@ -512,7 +513,8 @@ public sealed class App
         if (code.Trim().Length == 0) throw new UserException("Bitte den Einladungscode eingeben.");
         CheckDrive(drive);
         var r = await _api.Call("join", new { code = code.Trim(), display_name = name.Trim().Length > 0 ? name.Trim() : Cfg.PcName }, ct);
-        if (Cfg.Folders.All(f => f.Id != J.S(r, "folder")))
+        if (Cfg.Folders.FirstOrDefault(f => f.Id == J.S(r, "folder")) is { } known) known.Status = "active";
+        else
         {
             // Rights and key follow with the owner's decision; until then the folder only waits.
             Cfg.Folders.Add(new FolderConfig
@@ -616,7 +618,7 @@ public sealed class App
         WriteBackup(path, password);
         Cfg.LastExportUtc = DateTime.UtcNow;
         Save();
-        Log("access", "", $"Anmeldung und Ordnerschlüssel nach „{Path.GetFileName(path)}“ exportiert");
+        Log("access", "", "Anmeldung und Ordnerschlüssel exportiert");
     }
 
     public void ExportOffline(string? file) => WriteBackup(file ?? EmergencyFile, P.MachineHash());
@@ -662,8 +664,11 @@ public sealed class App
             foreach (var f in c.Folders)
             {
                 if (f.KeyProtected.Length > 0) f.KeyProtected = P.Protect(f.KeyProtected);
-                // The folders keep their names but live under this PC's sync folder.
+                // The folders keep their names but live under this PC's sync folder. A sync state
+                // kept here for another local folder would read its files as deleted, so it goes.
                 if (f.LocalPath.Length > 0) f.LocalPath = Path.Combine(_syncRoot, Path.GetFileName(f.LocalPath));
+                var state = Path.Combine(DataDir, "state", f.Id + ".json");
+                if (Cfg.Folders.All(o => o.Id != f.Id || o.LocalPath != f.LocalPath) && File.Exists(state)) File.Delete(state);
             }
             c.LastExportUtc = Cfg.LastExportUtc;
             Cfg = c;
@@ -679,7 +684,7 @@ public sealed class App
             Save();
         }
         finally { _cycle.Release(); }
-        Log("access", "", $"Anmeldung „{Cfg.PcName}“ aus „{Path.GetFileName(path)}“ wiederhergestellt");
+        Log("access", "", $"Anmeldung „{Cfg.PcName}“ aus einer Sicherung wiederhergestellt");
         Wake();
     }
 

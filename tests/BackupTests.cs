@@ -7,22 +7,27 @@ public sealed class BackupTests(ServerFixture s)
     public async Task ExportImportsOnASecondPcAsThatInstall()
     {
         using var a = await Pc.Registered(s.Url);
-        var id = (await a.Ok("folder/create", new { name = "Familie", drive = "" }))["folder"]!.ToString();
+        using var b = await Pc.Registered(s.Url);
+        var id = await Pc.Share(a, b);
+        await b.Ok("folder/rename", new { id, name = "Bei B" });
         File.WriteAllText(Path.Combine(a.FolderPath(id), "fotos.txt"), "Urlaub");
         await a.Refresh();
+        await b.Refresh();
         var export = await a.Ok("export", new { password = "geheim1", password2 = "geheim1", mode = "download" });
         Assert.NotNull((await a.Ok("status"))["lastExportUtc"]);
 
-        using var c = new Pc(s.Url);
-        var (status, json) = await c.Call("import", new { data = export["data"]!.ToString(), password = "falsch1" });
+        var (status, json) = await b.Call("import", new { data = export["data"]!.ToString(), password = "falsch1" });
         Assert.Equal(400, status);
         Assert.Equal("Das Passwort ist falsch oder die Datei ist beschädigt.", json["error"]!.ToString());
-        await c.Ok("import", new { data = export["data"]!.ToString(), password = "geheim1" });
-        var st = await c.Refresh();
+        await b.Ok("import", new { data = export["data"]!.ToString(), password = "geheim1" });
+        var st = await b.Refresh();
         Assert.Equal(a.App.Cfg.InstallId, st["installId"]!.ToString());
         Assert.Equal("", st["problem"]!.ToString());
-        Assert.Equal("Urlaub", File.ReadAllText(Path.Combine(c.FolderPath(id), "fotos.txt")));
-        Assert.StartsWith(c.SyncRoot, c.FolderPath(id));
+        Assert.Equal(Path.Combine(b.SyncRoot, "Projekte"), b.FolderPath(id));
+        Assert.Equal("Urlaub", File.ReadAllText(Path.Combine(b.FolderPath(id), "fotos.txt")));
+        // B's own sync state of its old folder must not read A's files as deleted.
+        await a.Refresh();
+        Assert.True(File.Exists(Path.Combine(a.FolderPath(id), "fotos.txt")));
     }
 
     [Fact]

@@ -114,6 +114,7 @@ public sealed class FolderTests(ServerFixture s)
 
         await a.Ok("member", new { folder = id, install, action = "remove" });
         Assert.DoesNotContain((await a.Folder(id))["members"]!.AsArray(), m => m!["installId"]!.ToString() == install);
+        Assert.Equal("removed", (await b.Refresh())["folders"]!.AsArray().Single()!["status"]!.ToString());
         var (status, json) = await b.Call("join", new { code = oldCode, name = "x", localName = "", drive = "" });
         Assert.Equal(400, status);
         Assert.Equal("Dieser Einladungscode ist nicht gültig.", json["error"]!.ToString());
