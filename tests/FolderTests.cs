@@ -219,7 +219,7 @@ public sealed class FolderTests(ServerFixture s)
     }
 
     [Fact]
-    public async Task SettingsAndLogReachThePlatformAndThePage()
+    public async Task SettingsLinksAndLogReachThePlatformAndThePage()
     {
         using var a = await Pc.Registered(s.Url);
         await a.Ok("folder/create", new { name = "Bilder", drive = "" });
@@ -227,6 +227,10 @@ public sealed class FolderTests(ServerFixture s)
             notifyNewFiles = true, theme = "dark", autoBackupDays = 3, desktopStatus = false, explorerStatus = false });
         Assert.Equal(("dark", false, "", 1), (a.P.Theme, a.P.ExplorerOn, a.P.LinkStates["Bilder"], a.App.Cfg.SettingsRev));
         Assert.Equal(3, (await a.Ok("status"))["settings"]!["autoBackupDays"]!.GetValue<int>());
+        a.P.RemoveDesktopLink("Bilder");
+        Assert.True((await a.Ok("status"))["folders"]![0]!["desktopLink"]!.GetValue<bool>());
+        await a.Ok("folder/desktop", new { id = a.App.Cfg.Folders[0].Id });
+        Assert.Contains("Bilder", a.P.Links);
 
         await a.Ok("export", new { password = "geheim1", password2 = "geheim1", mode = "download" });
         var texts = (await a.Ok("log"))["items"]!.AsArray().Select(i => i!["text"]!.ToString()).ToList();
