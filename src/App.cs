@@ -133,6 +133,8 @@ public sealed class App
         await _cycle.WaitAsync(ct);
         try
         {
+            // Taken before the state, so a folder created meanwhile is not missed in it.
+            var folders = Cfg.Folders.ToList();
             JsonObject st;
             try { st = await _api.Call("state", null, ct); }
             catch (ApiException e)
@@ -144,10 +146,12 @@ public sealed class App
             LastStateUtc = DateTime.UtcNow;
             Problem = "";
             var apiF = J.A(st, "folders");
-            foreach (var f in Cfg.Folders.ToList())
+            foreach (var f in folders)
             {
-                // A folder the server no longer lists was deleted by its owner or this PC was removed.
+                // A folder the server no longer lists was deleted by its owner, or this PC was
+                // removed from it; a new join brings it back.
                 if (apiF.FirstOrDefault(x => J.S(x, "id") == f.Id) is not JsonObject a) { f.Status = "removed"; continue; }
+                if (f.Status == "removed") f.Status = "active";
                 if (f.Role != "owner" && J.S(a, "rights").Length > 0) f.Role = J.S(a, "rights");
                 if (J.S(a, "name").Length > 0) f.Name = J.S(a, "name");
                 TakeKey(f, a);
@@ -513,8 +517,7 @@ public sealed class App
         if (code.Trim().Length == 0) throw new UserException("Bitte den Einladungscode eingeben.");
         CheckDrive(drive);
         var r = await _api.Call("join", new { code = code.Trim(), display_name = name.Trim().Length > 0 ? name.Trim() : Cfg.PcName }, ct);
-        if (Cfg.Folders.FirstOrDefault(f => f.Id == J.S(r, "folder")) is { } known) known.Status = "active";
-        else
+        if (Cfg.Folders.All(f => f.Id != J.S(r, "folder")))
         {
             // Rights and key follow with the owner's decision; until then the folder only waits.
             Cfg.Folders.Add(new FolderConfig
