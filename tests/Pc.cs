@@ -13,12 +13,11 @@ public sealed class Pc : IDisposable
     public readonly BasicPlatform P = new();
     public readonly App App;
     public readonly UiServer Ui;
-    public bool Quit;
     private static readonly HttpClient Http = new();
 
     public Pc(string serverUrl)
     {
-        (App, Ui) = Host.Build(DataDir, SyncRoot, P, new ServerInfo { Url = serverUrl }, 0, () => Quit = true);
+        (App, Ui) = Host.Build(DataDir, SyncRoot, P, new ServerInfo { Url = serverUrl }, 0, () => { });
     }
 
     public string DataDir => Path.Combine(Home, ".local", "share", "DALNOZO-Transfer");
