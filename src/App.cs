@@ -96,6 +96,9 @@ public sealed class App
         }
         _api.Auth = Token;
         P.SetTheme(Cfg.Settings.Theme);
+        P.SetAutostart(Cfg.Settings.Autostart);
+        // Drive letters last only for the logon session, so they are mapped again at every start.
+        foreach (var f in Cfg.Folders.Where(f => f.Linked)) MapDrive(f);
         if (Cfg.Settings.ExplorerStatus) P.ExplorerStatusEnable(_syncRoot, Api.AppVersion);
         if (Cfg.Folders.Count == 0 && !Cfg.FirstFolderOffered)
         {

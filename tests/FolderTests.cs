@@ -1,5 +1,6 @@
 using System.Text.Json.Nodes;
 using DalneRix.Core;
+using DalneRix.Stubs;
 
 namespace DalneRix.Tests;
 
@@ -118,6 +119,40 @@ public sealed class FolderTests(ServerFixture s)
         var (status, json) = await b.Call("join", new { code = oldCode, name = "x", localName = "", drive = "" });
         Assert.Equal(400, status);
         Assert.Equal("Dieser Einladungscode ist nicht gültig.", json["error"]!.ToString());
+
+        // The removed PC can still leave, and its own log keeps that it did.
+        await b.Ok("folder/remove", new { id });
+        Assert.Empty((await b.Refresh())["folders"]!.AsArray());
+        Assert.Contains((await b.Ok("log"))["items"]!.AsArray(), i => i!["folder"]!.ToString() == "Kunden" && i["text"]!.ToString() == "Ordner verlassen");
+    }
+
+    [Fact]
+    public async Task OwnAccountEventsStayInTheLogBesideTheFolders()
+    {
+        using var a = await Pc.Registered(s.Url);
+        await a.Ok("folder/create", new { name = "Bleibt", drive = "" });
+        var voucher = Guid.NewGuid().ToString("N");
+        s.Server.AddVoucher(voucher, 10L << 20, 30);
+        await a.Ok("redeem", new { code = voucher });
+        var id = (await a.Ok("folder/create", new { name = "Alt", drive = "" }))["folder"]!.ToString();
+        await a.Ok("folder/remove", new { id });
+
+        var items = (await a.Ok("log"))["items"]!.AsArray().Select(i => (i!["folder"]!.ToString(), i["text"]!.ToString())).ToList();
+        Assert.Contains(items, i => i.Item2.StartsWith("Am Server angemeldet als"));
+        Assert.Contains(items, i => i.Item2.StartsWith("Gutschein eingelöst: 10 MB"));
+        Assert.Contains(("Alt", "Ordner für alle gelöscht"), items);
+    }
+
+    [Fact]
+    public async Task SavedDriveLetterIsMappedAgainAtStart()
+    {
+        using var a = await Pc.Registered(s.Url);
+        var id = (await a.Ok("folder/create", new { name = "Laufwerk", drive = "L" }))["folder"]!.ToString();
+        // As after a restart: the same data folder, on a platform that holds no letters yet.
+        var p = new BasicPlatform();
+        var (app, _) = Host.Build(a.DataDir, a.SyncRoot, p, new ServerInfo { Url = s.Url }, 0, () => { });
+        await app.InitAsync(CancellationToken.None);
+        Assert.Equal(a.FolderPath(id), p.Drives["L"]);
     }
 
     [Fact]

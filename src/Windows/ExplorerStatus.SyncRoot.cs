@@ -89,14 +89,15 @@ public sealed partial class ExplorerStatus
         {
             manager = Factory(ClsSyncRootManager, IID_IStorageProviderSyncRootManagerStatics);
             using var id = new HString(SyncRootId());
-            Check(((delegate* unmanaged[Stdcall]<IntPtr, IntPtr, int>)Slot(manager, 7))(manager, id.Ptr));
+            int hr = ((delegate* unmanaged[Stdcall]<IntPtr, IntPtr, int>)Slot(manager, 7))(manager, id.Ptr);
+            // A sync root that isn't registered (ERROR_NOT_FOUND) counts as unregistered.
+            if (hr != unchecked((int)0x80070490)) Check(hr);
         }
         finally
         {
             Release(manager);
-            // An earlier version registered the path through cfapi only. That registration is
-            // usually absent, so the result is ignored; the finally also runs it when the WinRT
-            // call failed for lack of a WinRT registration.
+            // What cfapi keeps for the path goes too. Where there is nothing, as after the call
+            // above, it fails, so the result is ignored.
             try { CfUnregisterSyncRoot(root); } catch { }
         }
     }

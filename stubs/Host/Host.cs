@@ -10,8 +10,9 @@ public static class Host
 {
     private static async Task<int> Main(string[] args)
     {
-        // As in Program.cs; on this machine both follow HOME, so a second PC is a second HOME.
-        string dataDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "DALNOZO-Transfer");
+        // As in Program.cs; on this machine both follow HOME, so a second PC is a second HOME. A fresh
+        // HOME has no .local/share yet, and without Create the data would land in the current folder.
+        string dataDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create), "DALNOZO-Transfer");
         string syncRoot = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "DALNOZO-Transfer");
         Directory.CreateDirectory(dataDir);
         return await Run(args, dataDir, syncRoot);

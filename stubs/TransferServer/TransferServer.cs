@@ -1,8 +1,9 @@
 // Stand-in for the DALNOZO transfer server, which cannot be had on this machine. It exists to run and
-// test the program locally: it speaks the protocol of ../shared/DESIGN.md ("Transfer server
-// protocol"), keeps everything in memory (nothing is written to disk, all is lost when it stops) and
-// listens on 127.0.0.1 only. Billing is a stand-in too: orders stay unpaid and add no storage, and the
-// only vouchers that exist are those a test adds through AddVoucher. The mail with the shop's
+// test the program locally: it speaks the protocol that the program's callers use (src/Core/Api.cs,
+// src/Core/FolderSync.cs, src/App.cs, src/UiServer.cs), keeps everything in memory (nothing is
+// written to disk, all is lost when it stops) and listens on 127.0.0.1 only. Billing is a stand-in
+// too: orders stay unpaid and add no storage, and the only vouchers that exist are those a test adds
+// through AddVoucher. The mail with the shop's
 // confirmation code is replaced by a line on the console writer.
 using System.Globalization;
 using System.Net;
@@ -27,6 +28,7 @@ public sealed class TransferServer : IDisposable
         public string Id = "", Token = "", Pubkey = "", PcName = "", Machine = "";
         public DateTime LastSeen;
         public readonly List<Package> Packages = new();
+        public readonly List<LogLine> Log = new();   // its own account events, kept beside its folders' logs
     }
     private sealed record Package(long Bytes, DateTime ValidUntil, string Source);
     private sealed class Member
@@ -54,7 +56,7 @@ public sealed class TransferServer : IDisposable
         public readonly Dictionary<string, Entry> Entries = new();
         public readonly List<LogLine> Log = new();
     }
-    private sealed record LogLine(long No, DateTime At, string Kind, string Text);
+    private sealed record LogLine(long No, DateTime At, string Kind, string Text, string Folder = "");
     private sealed class Upload
     {
         public string Id = "", FolderId = "", PathId = "", Install = "";
@@ -147,14 +149,17 @@ public sealed class TransferServer : IDisposable
             {
                 using var ms = new MemoryStream();
                 await req.InputStream.CopyToAsync(ms);
-                object result;
-                lock (_gate) result = Dispatch(req.QueryString["a"] ?? "", req, ms.ToArray());
-                if (result is byte[] raw) { body = raw; type = "application/octet-stream"; }
-                else
+                // Serialized while the lock is held: replies read live entries, some through lazy queries.
+                lock (_gate)
                 {
-                    var o = JsonSerializer.SerializeToNode(result, Opt)!.AsObject();
-                    o.Insert(0, "ok", true);
-                    body = JsonSerializer.SerializeToUtf8Bytes(o, Opt);
+                    var result = Dispatch(req.QueryString["a"] ?? "", req, ms.ToArray());
+                    if (result is byte[] raw) { body = raw; type = "application/octet-stream"; }
+                    else
+                    {
+                        var o = JsonSerializer.SerializeToNode(result, Opt)!.AsObject();
+                        o.Insert(0, "ok", true);
+                        body = JsonSerializer.SerializeToUtf8Bytes(o, Opt);
+                    }
                 }
             }
             else (body, type) = ServeFile(path);
@@ -245,6 +250,7 @@ public sealed class TransferServer : IDisposable
     private string Pc(string installId) => _installs.TryGetValue(installId, out var i) ? i.PcName : installId;
 
     private void AddLog(Folder f, string kind, string text) => f.Log.Add(new LogLine(++_logNo, DateTime.UtcNow, kind, text));
+    private void AddLog(Install i, string kind, string folder, string text) => i.Log.Add(new LogLine(++_logNo, DateTime.UtcNow, kind, text, folder));
 
     private Folder GetFolder(string id) =>
         _folders.TryGetValue(id, out var f) ? f : throw new Fail(404, "gone", "Diesen Ordner gibt es nicht mehr.");
@@ -319,6 +325,7 @@ public sealed class TransferServer : IDisposable
         _tokens[i.Token] = i;
         i.Pubkey = S(j, "pubkey"); i.PcName = S(j, "pc_name"); i.Machine = S(j, "machine");
         i.LastSeen = DateTime.UtcNow;
+        AddLog(i, "access", "", $"Am Server angemeldet als „{i.PcName}“");
         return new { token = i.Token };
     }
 
@@ -394,9 +401,12 @@ public sealed class TransferServer : IDisposable
         {
             _folders.Remove(f.Id);
             foreach (var u in _uploads.Values.Where(u => u.FolderId == f.Id).ToList()) _uploads.Remove(u.Id);
+            AddLog(me, "folder", f.Name, "Ordner für alle gelöscht");
             return new { };
         }
-        var m = f.Members.FirstOrDefault(x => x.InstallId == me.Id && !x.Left) ?? throw Forbidden("Dieses Gerät gehört nicht zu diesem Ordner.");
+        // A device removed by the owner drops the folder on gone; that it left stays in its own log.
+        AddLog(me, "folder", f.Name, "Ordner verlassen");
+        var m = f.Members.FirstOrDefault(x => x.InstallId == me.Id && !x.Left) ?? throw new Fail(404, "gone", "Dieses Gerät gehört nicht zu diesem Ordner.");
         if (m.Status == "blocked") m.Left = true;   // the block stays
         else f.Members.Remove(m);
         AddLog(f, "folder", $"{me.PcName} hat den Ordner verlassen");
@@ -566,9 +576,10 @@ public sealed class TransferServer : IDisposable
     {
         var items = _folders.Values
             .Where(f => f.Owner == me.Id || f.Members.Any(m => m.InstallId == me.Id && m.Status == "active"))
-            .SelectMany(f => f.Log.Select(l => (f, l)))
+            .SelectMany(f => f.Log.Select(l => (folder: f.Name, l)))
+            .Concat(me.Log.Select(l => (folder: l.Folder, l)))
             .OrderByDescending(x => x.l.No).Take(500)
-            .Select(x => new { created_at = T(x.l.At), kind = x.l.Kind, folder_name = x.f.Name, text = x.l.Text });
+            .Select(x => new { created_at = T(x.l.At), kind = x.l.Kind, folder_name = x.folder, text = x.l.Text });
         return new { items };
     }
 
@@ -612,6 +623,7 @@ public sealed class TransferServer : IDisposable
         v.Used = true;
         var until = DateTime.UtcNow.AddDays(v.Days);
         me.Packages.Add(new Package(v.Bytes, until, "Gutschein"));
+        AddLog(me, "access", "", $"Gutschein eingelöst: {v.Bytes >> 20} MB bis {until:dd.MM.yyyy}");
         return new { added = v.Bytes, valid_until = T(until) };
     }
 }
