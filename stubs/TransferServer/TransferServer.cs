@@ -3,8 +3,8 @@
 // src/Core/FolderSync.cs, src/App.cs, src/UiServer.cs), keeps everything in memory (nothing is
 // written to disk, all is lost when it stops) and listens on 127.0.0.1 only. Billing is a stand-in
 // too: orders stay unpaid and add no storage, and the only vouchers that exist are those a test adds
-// through AddVoucher. The mail with the shop's
-// confirmation code is replaced by a line on the console writer.
+// through AddVoucher. The mail with the shop's confirmation code is replaced by a line on the
+// console writer.
 using System.Globalization;
 using System.Net;
 using System.Net.Sockets;
