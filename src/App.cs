@@ -645,7 +645,7 @@ public sealed class App
             P.PublishBackupInfo(new Dictionary<string, string>
             {
                 ["Notfallsicherung"] = EmergencyFile,
-                ["NotfallsicherungUtc"] = Cfg.LastAutoBackupUtc.Value.ToString("yyyy-MM-ddTHH:mm:ssZ"),
+                ["NotfallsicherungUtc"] = Cfg.LastAutoBackupUtc.Value.ToString("yyyy-MM-ddTHH:mm:ssZ", System.Globalization.CultureInfo.InvariantCulture),
             });
             return true;
         }

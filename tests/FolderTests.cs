@@ -85,6 +85,21 @@ public sealed class FolderTests(ServerFixture s)
         await a.Refresh();
         await b.Refresh();
         Assert.Equal("Inhalt", File.ReadAllText(Path.Combine(b.FolderPath(id), "bericht.txt")));
+
+        // A deleted subfolder goes on the other PC too, even where only Thumbs.db is left in it.
+        var dirA = Path.Combine(a.FolderPath(id), "Bilder");
+        Directory.CreateDirectory(dirA);
+        File.WriteAllText(Path.Combine(dirA, "foto.jpg"), "Bild");
+        await a.Refresh();
+        await b.Refresh();
+        File.WriteAllText(Path.Combine(b.FolderPath(id), "Bilder", "Thumbs.db"), "Vorschau");
+        Directory.Delete(dirA, true);
+        await a.Refresh();
+        await b.Refresh();
+        await b.Refresh();
+        await a.Refresh();
+        Assert.False(Directory.Exists(Path.Combine(b.FolderPath(id), "Bilder")));
+        Assert.False(Directory.Exists(dirA));
     }
 
     [Fact]

@@ -180,14 +180,14 @@ namespace DalneRix.Core
             {
                 if (J.I(ch, "deleted") == 1)
                 {
-                    // Directories are removed only when empty; deletes of the files inside come
-                    // first, and a directory left non-empty stays on disk while its state entry is
-                    // dropped.
+                    // Directories are removed only when empty or holding ignored entries alone
+                    // (e.g. Thumbs.db); deletes of the files inside come first, and a directory
+                    // left with other entries stays on disk while its state entry is dropped.
                     if (meta.D || (st?.Dir ?? false))
                     {
-                        // Nur leere Ordner; Reihenfolge löscht Inhalt davor.
-                        if (Directory.Exists(full) && !Directory.EnumerateFileSystemEntries(full).Any())
-                            Directory.Delete(full);
+                        // Nur leere Ordner (oder nur ignorierte Dateien); Reihenfolge löscht Inhalt davor.
+                        if (Directory.Exists(full) && Directory.EnumerateFileSystemEntries(full).All(e => Ignored(Path.GetFileName(e))))
+                            Directory.Delete(full, true);
                         State.Files.Remove(key);
                     }
                     else if (File.Exists(full))

@@ -375,7 +375,7 @@ internal sealed class WindowsPlatform : IPlatform
             foreach (var kv in values) k.SetValue(kv.Key, kv.Value);
             // The timestamp is written after the values so that readers can tell how fresh the
             // whole set is.
-            k.SetValue("Updated", DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ssZ"));
+            k.SetValue("Updated", DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ssZ", System.Globalization.CultureInfo.InvariantCulture));
         }
         catch { }
     }
@@ -424,11 +424,13 @@ internal sealed class WindowsPlatform : IPlatform
             }
             // Herausgeber muss TalriZa sein
             using var cert = new X509Certificate2(X509Certificate.CreateFromSignedFile(file));
-            var subject = cert.GetNameInfo(X509NameType.SimpleName, false) + " " + cert.Subject;
-            // The publisher check is a case-insensitive substring match on the simple name plus
-            // the subject. Either of the two names is accepted.
-            if (!subject.Contains("TalriZa", StringComparison.OrdinalIgnoreCase) &&
-                !subject.Contains("Lanbelia", StringComparison.OrdinalIgnoreCase))
+            var names = cert.SubjectName.EnumerateRelativeDistinguishedNames()
+                .Where(n => !n.HasMultipleElements && n.GetSingleElementType().Value == "2.5.4.10")
+                .Select(n => n.GetSingleElementValue()).Append(cert.GetNameInfo(X509NameType.SimpleName, false));
+            // The publisher check compares the simple name and each organization (O) of the
+            // subject as a whole, case-insensitive. Either of the two names is accepted.
+            if (!names.Any(n => string.Equals(n, "TalriZa", StringComparison.OrdinalIgnoreCase) ||
+                                string.Equals(n, "Lanbelia", StringComparison.OrdinalIgnoreCase)))
             {
                 error = $"Das Update stammt nicht von TalriZa ({cert.Subject}).";
                 return false;
