@@ -1,178 +1,118 @@
-using System.Security.Cryptography;
-using System.Text;
+using System.Collections.Generic;
 
 namespace DalneRix.Core;
 
-/// <summary>Was der GUI-Anwender drücken kann – plattformneutral beschrieben.</summary>
-public sealed record NoticeButton(string Text, Action OnClick, bool Primary = false);
+/// <summary>
+/// Ordered by severity; SetTrayState takes one level for the whole tray, so callers pick the most
+/// severe pending condition.
+/// </summary>
+public enum NoticeLevel { Info, Ok, Warn, Error }
 
-/// <summary>Eine Systemmitteilung, die ersetzt oder zurückgenommen werden kann.</summary>
-/// <param name="Key">Kennung zum Zurücknehmen, wenn der Anlass wegfällt.</param>
-/// <param name="AutoCloseSeconds">0 = bleibt, bis gedrückt wird.</param>
-public sealed record Notice(string Key, string Title, string Text, NoticeLevel Level,
-    IReadOnlyList<NoticeButton> Buttons, int AutoCloseSeconds = 0)
+/// <summary>
+/// Everything OS-specific lives behind this interface, so the transfer logic in Core
+/// stays platform-neutral. Each OS model lives in its own, self-contained directory and
+/// implements only this interface — from loading config to drawing pixels — along with
+/// the chrome inside it:
+///   Windows — DalneRix.Core/Platforms/Windows/ + DalneRix/Platforms/Windows/     (current)
+/// </summary>
+public interface IPlatform
 {
-    /// <summary>Wird gerufen, wenn die Mitteilung geschlossen wird.</summary>
-    public Action? OnClosed { get; init; }
-}
+    /// <summary>DPAPI-protects a secret (at-rest storage in config.json).</summary>
+    string Protect(string plain);
 
-/// <summary>Plattformneutrale Standard-Implementierung, die Zustände nur im Speicher hält.</summary>
-public class BasicPlatform : IPlatform
-{
+    /// <summary>Unprotects a secret. Returns "" on failure — never throws.</summary>
+    string Unprotect(string protectedValue);
+
+    // ---- machine identity -------------------------------------------------------
+    string MachineHash();
     /// <summary>
-    /// Only Base64 with a "b64:" marker, not encryption; Unprotect reverses it exactly, so any
-    /// round trip gives back the input.
+    /// Distinct from MachineHash: this is the display name, while the hash serves as the stable
+    /// identity.
     /// </summary>
-    public virtual string Protect(string plain) =>
-        "b64:" + Convert.ToBase64String(Encoding.UTF8.GetBytes(plain));
+    string ComputerName { get; }
 
-    public virtual string Unprotect(string v)
-    {
-        // Values without the "b64:" prefix are returned unchanged, so plain text stored earlier
-        // still reads back; a malformed Base64 body after the prefix throws FormatException.
-        if (!v.StartsWith("b64:")) return v;
-        return Encoding.UTF8.GetString(Convert.FromBase64String(v[4..]));
-    }
+    // ---- network drives -------------------------------------------------------
+    /// <summary>Free drive letters, in preference order (for the USB side's drive list).</summary>
+    IReadOnlyList<string> FreeDriveLetters(IEnumerable<string> ownLetters);
 
-    /// <summary>
-    /// The hash depends on machine name and install directory, so moving the program folder changes
-    /// it; output is 64 lowercase hex characters.
-    /// </summary>
-    public virtual string MachineHash() =>
-        Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(
-            "DALNOZO|" + Environment.MachineName + "|" + AppDomain.CurrentDomain.BaseDirectory))).ToLowerInvariant();
-
-    public virtual string ComputerName => Environment.MachineName;
+    /// <summary>Connects \\server\share to the drive letter. On failure, error carries the reason.</summary>
+    bool MapDrive(string letter, string path, string label, out string error);
 
     /// <summary>
-    /// Offers G to Z in order; a letter already mapped here is still listed when it is in own, so a
-    /// caller can reuse its own letters. Example: with G mapped and own empty, the list starts at
-    /// H.
+    /// Takes the path as well as the letter, so the implementation can identify the connection it
+    /// made and not only the letter.
     /// </summary>
-    public virtual IReadOnlyList<string> FreeDriveLetters(IEnumerable<string> own) =>
-        "GHIJKLMNOPQRSTUVWXYZ".Select(c => c.ToString())
-            .Where(l => !Drives.ContainsKey(l) || own.Contains(l))
-            .ToList();
+    void UnmapDrive(string letter, string path);
+
+    // ---- desktop icons / shortcuts ---------------------------------------------
+    void CreateDesktopLink(string name, string target, string icon = "", string state = "");
+    /// <summary>
+    /// Links are addressed by name alone, so CreateDesktopLink, RemoveDesktopLink and
+    /// DesktopLinkExists must agree on how a name maps to a file.
+    /// </summary>
+    void RemoveDesktopLink(string name);
+    bool DesktopLinkExists(string name);
+    /// <summary>
+    /// Goes to the recycle bin rather than deleting permanently, so deletions requested from the
+    /// other side stay recoverable.
+    /// </summary>
+    void DeleteToRecycleBin(string path);
+
+    // ---- OS-level integration ---------------------------------------------------
+    void SetAutostart(bool on);
+    void OpenFolder(string path);
+    /// <summary>
+    /// Opens the URL as an app-style window rather than a normal browser tab.
+    /// </summary>
+    void OpenUrlAppWindow(string url);
+
+    // ---- notifications ----------------------------------------------------------
+    void ShowNotice(Notice n);
+    /// <summary>
+    /// The key matches the notice it closes, so notices are expected to carry a stable key rather
+    /// than being fire-and-forget.
+    /// </summary>
+    void CloseNotice(string key);
+    void SetTrayState(NoticeLevel level, string tooltip);
+
+    // ---- file dialogs -----------------------------------------------------------
+    string PickSaveFile(string suggestedName, string filter);
+    /// <summary>
+    /// Callers should treat an empty or cancelled result as no selection, as with PickSaveFile.
+    /// </summary>
+    string PickOpenFile(string filter);
+
+    // ---- updates ----------------------------------------------------------------
+    bool VerifySignature(string file, out string error);
+
+    /// <summary>The installer runs OUTSIDE the desktop context (parent process has no desktop).</summary>
+    void RunInstaller(string file, string args);
+
+    // ---- appearance / other side ------------------------------------------------
+    void SetTheme(string theme);
 
     /// <summary>
-    /// Always succeeds and overwrites any existing mapping for the letter; path and label are not
-    /// checked.
+    /// Publishes a snapshot of the config for the other side: the values of the fields whose
+    /// SHARE in the mirror are on — for viewing (OpenFolder) and deletion (DeleteToRecycleBin)
+    /// from the other side.
+    /// The file access flags are NOT published: they are separate maximum PERMISSIONS that the
+    /// other side can only NARROW further (AvailabilityRules) — never widen them, which the
+    /// strict LAN peer check (equal share flags) requires.
     /// </summary>
-    public virtual bool MapDrive(string letter, string path, string label, out string error)
-    {
-        Drives[letter] = path;
-        error = "";
-        return true;
-    }
+    void PublishBackupInfo(System.Collections.Generic.IReadOnlyDictionary<string, string> values);
 
-    public virtual void UnmapDrive(string letter, string path) => Drives.Remove(letter);
+    // ---- tri-state file-status overlay (native shell extension, offline) ----------
+    /// <summary>Registers the native shell extension on the path. root = the SOURCE dir where
+    /// codesrcexplorer\ with the .reg and the DLL lives. No-op if not newer than the installed version.</summary>
+    void ExplorerStatusEnable(string root, string version);
 
-    /// <summary>
-    /// Links is a set, so a repeat call keeps one entry but replaces its icon and state.
-    /// </summary>
-    public virtual void CreateDesktopLink(string name, string target, string icon = "", string state = "")
-    {
-        Links.Add(name);
-        LinkIcons[name] = icon;
-        LinkStates[name] = state;
-    }
+    /// <summary>Publishes the signed file list (path, recent, fresh) — native: a document atomically into
+    /// the shared data dir; the extension reads it from there.</summary>
+    void ExplorerStatusApply(IReadOnlyList<(string path, bool recent, bool fresh)> items);
 
-    /// <summary>
-    /// Icon and state entries stay behind after removal.
-    /// </summary>
-    public virtual void RemoveDesktopLink(string name) => Links.Remove(name);
+    /// <summary>Removes the registration (and, when wait, waits until Explorer has released the handlers).</summary>
+    void ExplorerStatusDisable(string root, bool wait = false);
 
-    public virtual bool DesktopLinkExists(string name) => Links.Contains(name);
-
-    /// <summary>
-    /// Deletes permanently with no recycle bin; a directory is removed recursively, and a missing
-    /// path is silently ignored.
-    /// </summary>
-    public virtual void DeleteToRecycleBin(string path)
-    {
-        if (Directory.Exists(path))
-        {
-            Directory.Delete(path, true);
-            return;
-        }
-        if (File.Exists(path)) File.Delete(path);
-    }
-
-    public virtual void SetAutostart(bool on) { }
-
-    public virtual void OpenFolder(string path) { }
-
-    public virtual void OpenUrlAppWindow(string url) => Console.WriteLine("Fenster: " + url);
-
-    public virtual void ShowNotice(Notice n)
-    {
-        // Locked because notices may arrive from several threads; nothing here removes entries,
-        // and CloseNotice does not touch the list.
-        lock (Notices) Notices.Add(n);
-    }
-
-    public virtual void CloseNotice(string key) { }
-
-    public virtual void SetTrayState(NoticeLevel level, string tooltip) { }
-
-    public virtual string? PickSaveFile(string suggestedName, string filter) => null;
-
-    public virtual string? PickOpenFile(string filter) => null;
-
-    /// <summary>
-    /// Always fails here, so an installer is never treated as verified on this platform.
-    /// </summary>
-    public virtual bool VerifySignature(string file, out string error)
-    {
-        error = "Signaturprüfung nur unter Windows.";
-        return false;
-    }
-
-    public virtual void RunInstaller(string file, string args) { }
-
-    public virtual void SetTheme(string theme) => Theme = theme;
-
-    public bool ExplorerOn { get; private set; }
-
-    public virtual void ExplorerStatusEnable(string root, string version) => ExplorerOn = true;
-
-    /// <summary>
-    /// Ignored until ExplorerStatusEnable has run; items are keyed by path, so a duplicate path
-    /// keeps the last fresh value and recent is dropped.
-    /// </summary>
-    public virtual void ExplorerStatusApply(IReadOnlyList<(string path, bool recent, bool fresh)> items)
-    {
-        if (!ExplorerOn) return;
-        foreach (var item in items)
-            ExplorerItems[item.path] = item.fresh;
-    }
-
-    /// <summary>
-    /// Clearing the items means a later Enable starts from an empty list until Apply runs again.
-    /// </summary>
-    public virtual void ExplorerStatusDisable(string root, bool wait = false)
-    {
-        ExplorerOn = false;
-        ExplorerItems.Clear();
-    }
-
-    public virtual string ExplorerStatusState => ExplorerOn ? "aktiv" : "aus";
-
-    /// <summary>
-    /// Merges into the existing values; keys not in the new set are kept.
-    /// </summary>
-    public virtual void PublishBackupInfo(IReadOnlyDictionary<string, string> values)
-    {
-        foreach (var kv in values)
-            BackupRegistry[kv.Key] = kv.Value;
-    }
-
-    public List<Notice> Notices { get; } = new();
-    public Dictionary<string, string> Drives { get; } = new();
-    public HashSet<string> Links { get; } = new();
-    public Dictionary<string, string> LinkIcons { get; } = new();
-    public Dictionary<string, string> LinkStates { get; } = new();
-    public string Theme { get; private set; } = "system";
-    public Dictionary<string, string> BackupRegistry { get; } = new();
-    public Dictionary<string, bool> ExplorerItems { get; } = new();
+    /// <summary>Active = installed and active; otherwise Unavailable — for the capability warnings.</summary>
+    string ExplorerStatusState { get; }
 }
