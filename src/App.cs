@@ -243,7 +243,7 @@ public sealed class App
         // The same refusal comes back every minute; it is logged once, when it first appears.
         if (r.Error.Length > 0 && r.Error != before?.Error) Log("error", f.Name, r.Error);
         var open = new NoticeButton("Ordner öffnen", () => OpenFolder(f.Id), true);
-        var news = r.Remote.Count(x => x.Root is "new" or "changed");
+        var news = r.Remote.Count(x => x.Kind is "new" or "changed");
         if (news > 0 && Cfg.Settings.NotifyNewFiles)
             P.ShowNotice(new Notice("neu-" + f.Id, $"Neue Dateien in „{ShownName(f)}“",
                 $"{news} Datei(en) von anderen PCs empfangen.", NoticeLevel.Info, [open], 10));

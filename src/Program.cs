@@ -31,8 +31,8 @@ internal class Program
         if (args.Contains("--aufraeumen"))
         {
             var p0 = new WindowsPlatform(new TrayHost(appDir), appDir);
-            var cfg0 = new App(dataDir, syncRoot, p0, new ServerInfo());
-            foreach (var f in cfg0.Cfg.Folders)
+            var cleanupApp = new App(dataDir, syncRoot, p0, new ServerInfo());
+            foreach (var f in cleanupApp.Cfg.Folders)
             {
                 if (f.Drive.Length > 0) p0.UnmapDrive(f.Drive, f.LocalPath);
                 p0.RemoveDesktopLink(App.LinkName(f));
@@ -49,10 +49,10 @@ internal class Program
             try
             {
                 var pOff = new WindowsPlatform(new TrayHost(appDir), appDir);
-                var cfgOff = new App(dataDir, syncRoot, pOff, new ServerInfo());
-                if (!cfgOff.Registered) return 10;
+                var offlineApp = new App(dataDir, syncRoot, pOff, new ServerInfo());
+                if (!offlineApp.Registered) return 10;
                 string? file = args.Length > 1 ? args[1] : null;
-                cfgOff.ExportOffline(file);
+                offlineApp.ExportOffline(file);
                 return 0;
             }
             catch (Exception e)

@@ -138,13 +138,13 @@ public class BasicPlatform : IPlatform
 
     /// <summary>
     /// Ignored until ExplorerStatusEnable has run; items are keyed by path, so a duplicate path
-    /// keeps the last fresh value and recent is dropped.
+    /// keeps the last synced value and dir is dropped.
     /// </summary>
-    public virtual void ExplorerStatusApply(IReadOnlyList<(string path, bool recent, bool fresh)> items)
+    public virtual void ExplorerStatusApply(IReadOnlyList<(string path, bool dir, bool synced)> items)
     {
         if (!ExplorerOn) return;
         foreach (var item in items)
-            ExplorerItems[item.path] = item.fresh;
+            ExplorerItems[item.path] = item.synced;
     }
 
     /// <summary>

@@ -156,11 +156,11 @@ public static class Crypto
         {
             ct.ThrowIfCancellationRequested();
             // Every block is full except possibly the last one.
-            var this_ = (int)Math.Min(Block, plainSize - readTotal);
+            var len = (int)Math.Min(Block, plainSize - readTotal);
             // Read may return fewer bytes than asked for, so it loops until the block is full or
             // the stream ends.
-            int got = 0; while (got < this_) { int r = src.Read(plain, got, this_ - got); if (r <= 0) break; got += r; }
-            if (got != this_) throw new IOException("Die Datei hat sich während des Lesens geändert.");
+            int got = 0; while (got < len) { int r = src.Read(plain, got, len - got); if (r <= 0) break; got += r; }
+            if (got != len) throw new IOException("Die Datei hat sich während des Lesens geändert.");
             readTotal += got; hasher.AppendData(plain, 0, got);
             // Only the final block gets last=true. Dropping trailing blocks then makes the new
             // final block fail authentication.

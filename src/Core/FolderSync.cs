@@ -430,7 +430,7 @@ namespace DalneRix.Core
         }
 
         /// <summary>Abgleichstand aller lokalen Einträge; der Wurzelordner steht vorn.</summary>
-        public List<(string path, bool isDir, bool uploaded)> LocalStatus()
+        public List<(string path, bool dir, bool synced)> LocalStatus()
         {
             var dirs = new List<(string rel, string key)>();
             var files = new List<(string rel, string key, FileInfo fi)>();
@@ -444,7 +444,7 @@ namespace DalneRix.Core
                     unsyncedDirs.Add(rel[..i]);
             }
             string Full(string rel) => Path.Combine(Root, rel.Replace('/', Path.DirectorySeparatorChar));
-            var result = new List<(string path, bool isDir, bool uploaded)>();
+            var result = new List<(string path, bool dir, bool synced)>();
             foreach (var (rel, k, fi) in files)
             {
                 var synced = State.Files.TryGetValue(k, out var st) && !st.Dir && st.Version > 0 && Unchanged(fi, st);

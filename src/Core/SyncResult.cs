@@ -8,7 +8,7 @@ public sealed class SyncResult
     /// Per-run counters, all starting at zero.
     /// </summary>
     public int Downloaded, Uploaded, DeletedLocal, DeletedRemote, Conflicts, Skipped, Waiting;
-    public List<(string Root, string Rel, string Size)> Remote = new();
+    public List<(string Kind, string Rel, string By)> Remote = new();
     public bool StorageBlocked;
     public string Error = "";
     /// <summary>

@@ -27,7 +27,7 @@ public sealed partial class ExplorerStatus
     public string LastError { get; private set; } = "";
 
     readonly BlockingCollection<Action> _queue = new();
-    readonly Dictionary<string, (bool s, long d, long z, bool p)> _done =
+    readonly Dictionary<string, (bool synced, long ticks, long size, bool pinned)> _done =
         new(StringComparer.OrdinalIgnoreCase);
 
     public ExplorerStatus(string logFile)
@@ -124,8 +124,8 @@ public sealed partial class ExplorerStatus
                 // Skip an item whose sync flag, write time and size match the last successful
                 // call. A pin difference is ignored for the first item, so only other items get
                 // re-pinned when their pin attribute is lost.
-                if (_done.TryGetValue(path, out var last) && last.s == synced && last.d == ticks && last.z == size
-                    && (last.p == pinned || path == items[0].path))
+                if (_done.TryGetValue(path, out var last) && last.synced == synced && last.ticks == ticks && last.size == size
+                    && (last.pinned == pinned || path == items[0].path))
                     continue;
                 if (SetState(path, dir, synced))
                 {

@@ -139,10 +139,10 @@ internal sealed class TrayHost
         _iconErr = LoadIcon("dalnozo-err.ico", sm);
         _iconBig = LoadIcon("dalnozo.ico", S(24));
 
-        const int cd = 5; // CLEARTYPE_QUALITY
-        _fontTitle = Native.CreateFontW(-S(14), 0, 0, 0, Native.FW_SEMIBOLD, 0, 0, 0, (uint)Native.DEFAULT_CHARSET, 0, 0, cd, 0, "Segoe UI");
-        _fontText = Native.CreateFontW(-S(13), 0, 0, 0, Native.FW_NORMAL, 0, 0, 0, (uint)Native.DEFAULT_CHARSET, 0, 0, cd, 0, "Segoe UI");
-        _fontButton = Native.CreateFontW(-S(13), 0, 0, 0, Native.FW_NORMAL, 0, 0, 0, (uint)Native.DEFAULT_CHARSET, 0, 0, cd, 0, "Segoe UI");
+        const int CLEARTYPE_QUALITY = 5;
+        _fontTitle = Native.CreateFontW(-S(14), 0, 0, 0, Native.FW_SEMIBOLD, 0, 0, 0, Native.DEFAULT_CHARSET, 0, 0, CLEARTYPE_QUALITY, 0, "Segoe UI");
+        _fontText = Native.CreateFontW(-S(13), 0, 0, 0, Native.FW_NORMAL, 0, 0, 0, Native.DEFAULT_CHARSET, 0, 0, CLEARTYPE_QUALITY, 0, "Segoe UI");
+        _fontButton = Native.CreateFontW(-S(13), 0, 0, 0, Native.FW_NORMAL, 0, 0, 0, Native.DEFAULT_CHARSET, 0, 0, CLEARTYPE_QUALITY, 0, "Segoe UI");
         _brushWhite = Native.CreateSolidBrush(Native.RGB(255, 255, 255));
         _brushDark = Native.CreateSolidBrush(Native.RGB(43, 43, 43));
 
@@ -478,11 +478,11 @@ internal sealed class TrayHost
                         return IntPtr.Zero;
                     }
                     var btn = t.Buttons.FirstOrDefault(x => x.Id == id);
-                    if (btn.Item2 != null)
+                    if (btn.Button != null)
                     {
                         // The handler is taken before closing; a button click closes the card
                         // without calling OnClosed.
-                        var action = btn.Item2.OnClick;
+                        var action = btn.Button.OnClick;
                         CloseToast(t, notify: false);
                         Relayout();
                         _ = Task.Run(action);

@@ -348,7 +348,7 @@ internal sealed class WindowsPlatform : IPlatform
         Explorer.Enable(root, "DALNOZO-Transfer", File.Exists(icon) ? icon : Path.Combine(_exeDir, "dalnozo.ico"), version);
     }
 
-    public void ExplorerStatusApply(IReadOnlyList<(string path, bool recent, bool fresh)> items)
+    public void ExplorerStatusApply(IReadOnlyList<(string path, bool dir, bool synced)> items)
     {
         // Apply is skipped until Enable has created the instance and it reports Active, so updates
         // that arrive before then are dropped.
