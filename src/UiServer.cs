@@ -437,12 +437,9 @@ public sealed class UiServer
         var server = await _app.ServerLogAsync(ct);
         var items = new List<LogItem>();
         foreach (var e in server)
-        {
-            var t = e;
             items.Add(new LogItem(
-                DateTime.SpecifyKind(DateTime.Parse(J.S(t, "created_at"), System.Globalization.CultureInfo.InvariantCulture), DateTimeKind.Utc),
-                J.S(t, "kind"), J.S(t, "folder_name"), J.S(t, "text")));
-        }
+                DateTime.SpecifyKind(DateTime.Parse(J.S(e, "created_at"), System.Globalization.CultureInfo.InvariantCulture), DateTimeKind.Utc),
+                J.S(e, "kind"), J.S(e, "folder_name"), J.S(e, "text")));
         foreach (var e in _app.LocalLog(300))
         {
             // Local access entries are dropped when the server returned any entries, except those

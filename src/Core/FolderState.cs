@@ -7,7 +7,7 @@ namespace DalneRix.Core;
 public sealed class FolderState
 {
     /// <summary>
-    /// Presumably the last processed sequence number; starts at 0 for a new folder.
+    /// The last processed sequence number; starts at 0 for a new folder.
     /// </summary>
     public long LastSeq { get; set; }
     public Dictionary<string, FileState> Files { get; set; } = new();

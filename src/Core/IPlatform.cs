@@ -13,7 +13,7 @@ public enum NoticeLevel { Info, Ok, Warn, Error }
 /// stays platform-neutral. Each OS model lives in its own, self-contained directory and
 /// implements only this interface — from loading config to drawing pixels — along with
 /// the chrome inside it:
-///   Windows — DalneRix.Core/Platforms/Windows/ + DalneRix/Platforms/Windows/     (current)
+///   Windows — src/Windows/ (WindowsPlatform); BasicPlatform in Core is the platform-neutral one
 /// </summary>
 public interface IPlatform
 {
@@ -92,27 +92,22 @@ public interface IPlatform
     void SetTheme(string theme);
 
     /// <summary>
-    /// Publishes a snapshot of the config for the other side: the values of the fields whose
-    /// SHARE in the mirror are on — for viewing (OpenFolder) and deletion (DeleteToRecycleBin)
-    /// from the other side.
-    /// The file access flags are NOT published: they are separate maximum PERMISSIONS that the
-    /// other side can only NARROW further (AvailabilityRules) — never widen them, which the
-    /// strict LAN peer check (equal share flags) requires.
+    /// Publishes where and when the emergency backup was last written, for other programs to
+    /// read; values published before stay unless a new value replaces them.
     /// </summary>
-    void PublishBackupInfo(System.Collections.Generic.IReadOnlyDictionary<string, string> values);
+    void PublishBackupInfo(IReadOnlyDictionary<string, string> values);
 
-    // ---- tri-state file-status overlay (native shell extension, offline) ----------
-    /// <summary>Registers the native shell extension on the path. root = the SOURCE dir where
-    /// codesrcexplorer\ with the .reg and the DLL lives. No-op if not newer than the installed version.</summary>
+    // ---- sync state of the files in Explorer --------------------------------------
+    /// <summary>Registers the sync folder root with Explorer, carrying the program version, so
+    /// that Explorer shows each entry's sync state.</summary>
     void ExplorerStatusEnable(string root, string version);
 
-    /// <summary>Publishes the signed file list (path, recent, fresh) — native: a document atomically into
-    /// the shared data dir; the extension reads it from there.</summary>
-    void ExplorerStatusApply(IReadOnlyList<(string path, bool recent, bool fresh)> items);
+    /// <summary>Marks each entry (path, dir, synced) in Explorer as synced or not.</summary>
+    void ExplorerStatusApply(IReadOnlyList<(string path, bool dir, bool synced)> items);
 
     /// <summary>Removes the registration (and, when wait, waits until Explorer has released the handlers).</summary>
     void ExplorerStatusDisable(string root, bool wait = false);
 
-    /// <summary>Active = installed and active; otherwise Unavailable — for the capability warnings.</summary>
+    /// <summary>The state shown on the page: "aktiv", "aus", or why it isn't possible.</summary>
     string ExplorerStatusState { get; }
 }

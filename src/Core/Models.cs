@@ -115,9 +115,6 @@ public sealed class LocalEvent
 
 public sealed class ServerInfo
 {
-    /// <summary>
-    /// The default matches the Default constant below. Both need to change together.
-    /// </summary>
-    public string Url { get; set; } = "https://server.example/transfer";
+    public string Url { get; set; } = Default;
     public const string Default = "https://server.example/transfer";
 }
